@@ -249,7 +249,7 @@ internal static class RelicPool
     /// This order is the search order in ListedRarityOf and FilteredOut.
     /// </summary>
     private static readonly RelicRarity[] KnownRarities =
-        { RelicRarity.common, RelicRarity.rare, RelicRarity.boss };
+        { RelicRarity.COMMON, RelicRarity.RARE, RelicRarity.BOSS };
 }
 
 /// <summary>
@@ -292,7 +292,7 @@ internal static class RelicRerollSession
 
     // Boss rewards are decided on the source of the relic screen, not its rarity alone:
     // a chest that offers boss relics is not a boss reward.
-    private static bool IsBossReward => !_isTreasure && _baseRarity == RelicRarity.boss;
+    private static bool IsBossReward => !_isTreasure && _baseRarity == RelicRarity.BOSS;
 
     /// <summary>
     ///     Relics of the screen's rarity that haven't been offered here and aren't on
@@ -592,7 +592,7 @@ internal static class RelicRerollSession
         RelicRerollsApi.RerollHappened(_isTreasure ? "chest" : "relic_screen", OfferedRelics());
 
         // Only a chest whose base rarity is below boss can reach here with a boss rarity.
-        if (rarity == RelicRarity.boss && _baseRarity != RelicRarity.boss)
+        if (rarity == RelicRarity.BOSS && _baseRarity != RelicRarity.BOSS)
         {
             ModLog.Info("Chest rerolled into a boss relic!");
             BombCelebration.Play();
@@ -650,17 +650,17 @@ internal static class RelicRerollSession
 
     private static Core.ChestTier? ToTier(RelicRarity rarity) => rarity switch
     {
-        RelicRarity.common => Core.ChestTier.Common,
-        RelicRarity.rare => Core.ChestTier.Rare,
-        RelicRarity.boss => Core.ChestTier.Boss,
+        RelicRarity.COMMON => Core.ChestTier.Common,
+        RelicRarity.RARE => Core.ChestTier.Rare,
+        RelicRarity.BOSS => Core.ChestTier.Boss,
         _ => null
     };
 
     private static RelicRarity ToRarity(Core.ChestTier tier) => tier switch
     {
-        Core.ChestTier.Common => RelicRarity.common,
-        Core.ChestTier.Rare => RelicRarity.rare,
-        Core.ChestTier.Boss => RelicRarity.boss,
+        Core.ChestTier.Common => RelicRarity.COMMON,
+        Core.ChestTier.Rare => RelicRarity.RARE,
+        Core.ChestTier.Boss => RelicRarity.BOSS,
         _ => throw new ArgumentOutOfRangeException(nameof(tier), tier, "Unknown chest tier.")
     };
 }

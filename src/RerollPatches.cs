@@ -139,4 +139,18 @@ namespace PeglinRelicRerolls
     {
         private static void Postfix() => RerollHud.Ensure();
     }
+
+    /// <summary>
+    /// Once the relic screen has laid out its relics, the reroll session begins for it when the
+    /// matching setting is on.
+    /// </summary>
+    [HarmonyPatch(typeof(PeglinUI.PostBattle.BattleUpgradeCanvas), "SetupRelicGrant")]
+    internal static class RelicGrantPatch
+    {
+        private static void Postfix(PeglinUI.PostBattle.BattleUpgradeCanvas __instance, Relics.RelicRarity rarity, bool isTreasure)
+        {
+            if ((isTreasure ? Plugin.EnableChestReroll : Plugin.EnableBattleReroll).Value)
+                RelicRerollSession.Begin(__instance, rarity, isTreasure);
+        }
+    }
 }
