@@ -98,7 +98,7 @@ internal static class Program
         {
             Console.WriteLine("error: " + e.Message);
         }
-        int bombs = UnityEngine.Object.FindObjectsOfType<Battle.Attacks.BombLob>().Length;
+        int bombs = Resources.FindObjectsOfTypeAll<Battle.Attacks.BombLob>().Count(b => b.gameObject.scene.IsValid());
         if (bombs != _bombs) Console.WriteLine($"bombs on screen: {bombs}");
         _bombs = bombs;
     }
