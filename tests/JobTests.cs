@@ -90,6 +90,9 @@ public class JobTests
         Assert.Contains("(sound: invalid selection)", refused);
         Assert.Contains("button: \"Rerolls - 4 (disabled, the floor boss reroll has been used)\" (disabled)", refused);
         Assert.Equal(Game.Screen(second), Game.Screen(refused));
+        string paused = game.Run("reward boss", "pause on", "key T", "show");
+        Assert.Contains("button: hidden", paused);
+        Assert.Contains("rerolls: 4", paused);
     }
 
     [Fact]
@@ -250,6 +253,8 @@ public class JobTests
         Assert.Contains("count=1", File.ReadAllText(Path.Combine(game.ConfigFolder, "PeglinRelicRerolls.second.state")));
         Assert.False(File.Exists(Path.Combine(game.ConfigFolder, "PeglinRelicRerolls.state")));
         Assert.Contains("rerolls: 0", game.Run("mod adjust -9"));
+        Directory.CreateDirectory(Path.Combine(game.ConfigFolder, "PeglinRelicRerolls.broken.state"));
+        Assert.Contains("[Warning:PeglinRelicRerolls] Could not write", game.Run("mod autosave on", "mod slot broken", "save"));
     }
 
     private static string Line(string output, string start) => Game.Line(output, start);
