@@ -245,7 +245,7 @@ public class JobTests
         Assert.Contains("button: hidden", game.Run("show"));
         string limited = game.Run("mod limit 1", "reward boss", "key T", "frames 20", "key T", "show");
         Assert.Contains("[other mod] reroll from relic_screen:", limited);
-        Assert.DoesNotContain("X1", Line(limited, "[other mod]"));
+        Assert.DoesNotContain("X1", Game.Line(limited, "[other mod]"));
         Assert.Contains("button: \"Rerolls - 1 (disabled, this screen's reroll limit has been used)\" (disabled)", limited);
 
         Assert.DoesNotContain("Reroll die", game.Run("take 1", "mod shop off", "shop", "show"));
@@ -256,6 +256,4 @@ public class JobTests
         Directory.CreateDirectory(Path.Combine(game.ConfigFolder, "PeglinRelicRerolls.broken.state"));
         Assert.Contains("[Warning:PeglinRelicRerolls] Could not write", game.Run("mod autosave on", "mod slot broken", "save"));
     }
-
-    private static string Line(string output, string start) => Game.Line(output, start);
 }
