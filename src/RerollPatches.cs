@@ -112,9 +112,7 @@ namespace PeglinRelicRerolls
             // FindObjectsOfTypeAll also finds inactive objects. With no CruciballManager, the
             // level is taken as 0.
             var cruciball = Resources.FindObjectsOfTypeAll<CruciballManager>().FirstOrDefault();
-            // The configured count is used directly here; the API override in StartingCountFor is
-            // not consulted on continue.
-            int starting = ConfiguredStartingCount(cruciball != null ? cruciball.currentCruciballLevel : 0);
+            int starting = StartingCountFor(cruciball != null ? cruciball.currentCruciballLevel : 0);
             string seed = StaticGameData.currentSeed;
             var snapshot = RerollSnapshot.ResolveOnContinue(raw, seed, starting);
             Counter.Restore(snapshot);

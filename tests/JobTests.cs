@@ -54,6 +54,7 @@ public class JobTests
         Assert.Contains("rerolls: 3", game.Run("cruciball 10", "newrun s1", "show"));
         Assert.Contains("rerolls: 3", game.Run("mod adjust 4", "newrun s2 map", "show"));
         Assert.Contains("rerolls: 6", game.Run("mod adjust 3", "save", "continue s2", "show"));
+        Assert.Contains("rerolls: 2", game.Run("mod start 2", "continue s3", "show"));
     }
 
     [Fact]
