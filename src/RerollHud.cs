@@ -473,16 +473,15 @@ namespace PeglinRelicRerolls
             if (anchor == null) return;
 
             anchor.GetWorldCorners(_corners);
-            // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right. So bottomLeft
-            // here holds the icon's top-left corner and topLeft holds its bottom-left corner, each
-            // in the badge parent's local space.
-            var bottomLeft = (Vector2)badgeParent.InverseTransformPoint(_corners[1]);
-            var topRight = (Vector2)badgeParent.InverseTransformPoint(_corners[2]);
-            var topLeft = (Vector2)badgeParent.InverseTransformPoint(_corners[0]);
+            // GetWorldCorners fills bottom-left, top-left, top-right, bottom-right. Each corner is
+            // taken in the badge parent's local space.
+            var iconTopLeft = (Vector2)badgeParent.InverseTransformPoint(_corners[1]);
+            var iconTopRight = (Vector2)badgeParent.InverseTransformPoint(_corners[2]);
+            var iconBottomLeft = (Vector2)badgeParent.InverseTransformPoint(_corners[0]);
 
             // The badge is square, with a side equal to the smaller of the icon's width and
             // height; an 80 by 72 icon gives 72.
-            float size = Mathf.Min(topRight.x - bottomLeft.x, bottomLeft.y - topLeft.y);
+            float size = Mathf.Min(iconTopRight.x - iconTopLeft.x, iconTopLeft.y - iconBottomLeft.y);
             // A zero or inverted rect means layout has not run yet, so the badge is skipped and
             // tried again next frame.
             if (size <= 0f) return;
@@ -493,7 +492,7 @@ namespace PeglinRelicRerolls
             // With the pivot at zero, this puts the badge's bottom-left corner 12% of its size
             // above the icon's top-left corner, e.g. 9.6 units for size 80. localPosition matches
             // the parent-local corners taken above.
-            _badgeRect.localPosition = new Vector3(bottomLeft.x, bottomLeft.y + gap, 0f);
+            _badgeRect.localPosition = new Vector3(iconTopLeft.x, iconTopLeft.y + gap, 0f);
 
             float countSize = CountFontSize(size);
             _badgeCount.fontSize = countSize;
