@@ -432,9 +432,9 @@ internal static class RelicRerollSession
                 ModLog.Info($"Every {rarity} relic has been offered here: drawing {rarity} from those not on screen.");
             }
 
-            var group2 = RelicPool.Draw(relicManager, rarity, group.Value, exclude);
-            drawn[group.Key] = group2;
-            picked.AddRange(group2);
+            var groupRelics = RelicPool.Draw(relicManager, rarity, group.Value, exclude);
+            drawn[group.Key] = groupRelics;
+            picked.AddRange(groupRelics);
         }
         // Groups were drawn separately, so the relics are put back into the screen's slot order
         // before being handed to the icons.
@@ -639,13 +639,13 @@ internal static class RelicRerollSession
 
         // Seeded by the run and counted per use.
         var roll = Core.RerollRules.UpgradeRoll(StaticGameData.currentSeed, RerollState.Used);
-        var tierRoll = tier.GetValueOrDefault();
+        var baseTier = tier.GetValueOrDefault();
         var chest = Core.RerollRules.ChestRerollTier(
-            tierRoll, roll, Plugin.ChestRareUpgradeChance.Value, Plugin.ChestBossUpgradeChance.Value);
+            baseTier, roll, Plugin.ChestRareUpgradeChance.Value, Plugin.ChestBossUpgradeChance.Value);
 
         // A rolled tier with nothing left to draw falls back to what's left.
-        var upgradedPool = chest == tierRoll ? _unseenInScreenPool : RelicPool.CountAvailable(relicManager, ToRarity(chest), Instance.Seen);
-        return ToRarity(Core.RerollRules.AvailableTier(tierRoll, chest, upgradedPool));
+        var upgradedPool = chest == baseTier ? _unseenInScreenPool : RelicPool.CountAvailable(relicManager, ToRarity(chest), Instance.Seen);
+        return ToRarity(Core.RerollRules.AvailableTier(baseTier, chest, upgradedPool));
     }
 
     private static Core.ChestTier? ToTier(RelicRarity rarity) => rarity switch
