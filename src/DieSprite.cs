@@ -36,7 +36,7 @@ namespace PeglinRelicRerolls
             Vector2 top = new Vector2(centreX, topY);
             // Rows grow downward here, so this edge points down. The lowest row reached is 15.5 +
             // 15 = 30.5, still inside the 32 rows.
-            Vector2 leftRearUp = new Vector2(0f, sideHeight);
+            Vector2 sideEdge = new Vector2(0f, sideHeight);
             Face[] faces = new[]
             {
                 new Face
@@ -49,12 +49,12 @@ namespace PeglinRelicRerolls
                 },
                 new Face
                 {
-                    Origin = left, EdgeU = bottom - left, EdgeV = leftRearUp, Color = LeftColor,
+                    Origin = left, EdgeU = bottom - left, EdgeV = sideEdge, Color = LeftColor,
                     Pips = new[] { new Vector2(0.28f, 0.28f), new Vector2(0.72f, 0.72f) }, PipRadius = 0.13f,
                 },
                 new Face
                 {
-                    Origin = bottom, EdgeU = right - bottom, EdgeV = leftRearUp, Color = RightColor,
+                    Origin = bottom, EdgeU = right - bottom, EdgeV = sideEdge, Color = RightColor,
                     Pips = new[] { new Vector2(0.75f, 0.22f), new Vector2(0.5f, 0.5f), new Vector2(0.25f, 0.78f) },
                     PipRadius = 0.12f,
                 },
@@ -74,15 +74,15 @@ namespace PeglinRelicRerolls
                     // edges.
                     foreach (Face face in faces)
                     {
-                        Vector2 o = face.ToFace(point);
-                        if (o.x < 0f || o.x > 1f || o.y < 0f || o.y > 1f)
+                        Vector2 uv = face.ToFace(point);
+                        if (uv.x < 0f || uv.x > 1f || uv.y < 0f || uv.y > 1f)
                         {
                             continue;
                         }
                         Color c = face.Color;
                         foreach (Vector2 pip in face.Pips)
                         {
-                            if ((o - pip).sqrMagnitude <= face.PipRadius * face.PipRadius)
+                            if ((uv - pip).sqrMagnitude <= face.PipRadius * face.PipRadius)
                             {
                                 c = PipColor;
                             }
