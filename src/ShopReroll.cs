@@ -301,7 +301,7 @@ internal static class ShopRerollSession
         slot.ShopItem.Initialize(newItem, _shop, shop.Field("_playerHealthController").GetValue<PlayerHealthController>(), _shop.relicManager);
         var purchasableRelics = shop.Field("_purchasableRelics").GetValue<IPurchasableItem[]>();
         // Keeps the shop's array in step. An item not found in it leaves the array unchanged.
-        int index = System.Array.IndexOf(purchasableRelics, (IPurchasableItem)slot.Item);
+        int index = System.Array.IndexOf(purchasableRelics, slot.Item);
         if (index >= 0)
         {
             purchasableRelics[index] = newItem;
