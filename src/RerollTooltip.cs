@@ -12,10 +12,6 @@ namespace PeglinRelicRerolls;
 /// </summary>
 internal static class RerollTooltip
 {
-    /// <summary>
-    /// Runs after the load request, only when autosaving is allowed, the same condition under which
-    /// saves commit the count.
-    /// </summary>
     public const string Title = "Reroll";
 
     public const string Description =

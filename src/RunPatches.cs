@@ -62,6 +62,10 @@ internal static class RunSavePatch
 [HarmonyPatch(typeof(SaveManager), "RequestLoad")]
 internal static class RunLoadPatch
 {
+    /// <summary>
+    /// Runs after the load request, only when autosaving is allowed, the same condition under which
+    /// saves commit the count.
+    /// </summary>
     private static void Postfix()
     {
         if (RelicRerollsApi.AutoSaveAllowed())
