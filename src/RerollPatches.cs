@@ -9,7 +9,6 @@ namespace PeglinRelicRerolls
 {
     internal static class RerollState
     {
-        private const string LegacyFileName = "PeglinRerolls.state";
         private const string DefaultSlotFileName = "PeglinRelicRerolls.state";
 
         private static readonly RerollCounter Counter = new RerollCounter();
@@ -72,7 +71,7 @@ namespace PeglinRelicRerolls
                 System.IO.File.WriteAllText(path, Counter.Snapshot(StaticGameData.currentSeed).Serialize());
                 // Once the default slot has its own file, the legacy file is
                 // no longer needed - remove it rather than leave it stale.
-                string legacyFile = System.IO.Path.Combine(Paths.ConfigPath, LegacyFileName);
+                string legacyFile = System.IO.Path.Combine(Paths.ConfigPath, Plugin.LegacyStateFile);
                 // This is reached only after the write succeeded, because a failed write throws
                 // first and the legacy file stays.
                 if (IsDefaultSlot(slot) && System.IO.File.Exists(legacyFile)) System.IO.File.Delete(legacyFile);
@@ -100,7 +99,7 @@ namespace PeglinRelicRerolls
             {
                 // The default slot's legacy .state file is still accepted
                 // until its own file exists.
-                string legacy = System.IO.Path.Combine(Paths.ConfigPath, LegacyFileName);
+                string legacy = System.IO.Path.Combine(Paths.ConfigPath, Plugin.LegacyStateFile);
                 string source = StateSlots.ReadLegacyFile(IsDefaultSlot(slot), System.IO.File.Exists(path))
                     ? legacy
                     : path;
